@@ -296,6 +296,9 @@ internal static class EvviTroIntegrity
         foreach (var service in services) using (service)
         {
             service.Refresh();
+            // A service still stopping after the pause's wait timed out is waited for, so it is
+            // started again once it stops.
+            if (service.Status == ServiceControllerStatus.StopPending) service.WaitForStatus(ServiceControllerStatus.Stopped);
             // Only services that are still stopped are started again, so one already restarted is
             // left alone.
             if (service.Status == ServiceControllerStatus.Stopped)
