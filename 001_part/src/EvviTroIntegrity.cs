@@ -342,14 +342,14 @@ internal static class EvviTroIntegrity
                             // Staged files are named by index, so archive paths never form file
                             // names on disk.
                             var staged = Path.Combine(stage, i.ToString());
-                            using (var original = Original(entries, entry)) using (var staged_file = new FileStream(staged, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536, FileOptions.WriteThrough))
+                            using (var original = Original(entries, entry)) using (var stagedFile = new FileStream(staged, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536, FileOptions.WriteThrough))
                             {
-                                CopyVerified(original, staged_file, entry);
-                                staged_file.Flush(true);
-                                staged_file.Position = 0;
+                                CopyVerified(original, stagedFile, entry);
+                                stagedFile.Flush(true);
+                                stagedFile.Position = 0;
                                 // Hashes the bytes read back from disk after the write-through
                                 // flush, not only the stream that was copied.
-                                if (Hash(staged_file) != entry.sha256) throw new InvalidDataException("RecoveryHash");
+                                if (Hash(stagedFile) != entry.sha256) throw new InvalidDataException("RecoveryHash");
                             }
                         }
                     }
