@@ -192,11 +192,11 @@ static class AlreFen
     // The walk checks every directory from the helper's folder up to the install root. The path is
     // built under installedRoot, so the loop always reaches it.
     Protected(Path.GetDirectoryName(root),false); Protected(root);
-    string checked_=vendor;
+    string directory=vendor;
     while (true) {
-      Protected(checked_,true);
-      if (string.Equals(checked_,installedRoot,StringComparison.OrdinalIgnoreCase)) break;
-      checked_=Path.GetDirectoryName(checked_);
+      Protected(directory,true);
+      if (string.Equals(directory,installedRoot,StringComparison.OrdinalIgnoreCase)) break;
+      directory=Path.GetDirectoryName(directory);
     }
     Protected(self,true); Protected(installedApp,true);
     string plan=Path.Combine(root,id+".update.json");
@@ -329,7 +329,7 @@ static class AlreFen
     if ((File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0) throw new UnauthorizedAccessException();
     FileSystemSecurity security=Directory.Exists(path)
       ? (FileSystemSecurity)Directory.GetAccessControl(path)
-      : (FileSystemSecurity)File.GetAccessControl(path);
+      : File.GetAccessControl(path);
     ValidateAcl(security,application);
   }
 
@@ -903,7 +903,7 @@ static class AlreFen
               RequireNormalRollbackToken(token,session,sid);
             });
         },Thread.Sleep);
-        return (uint)(result.Started ? result.ProcessId : 0);
+        return result.Started ? result.ProcessId : 0;
       });
     // CreateNew makes a second write for the same id throw instead of overwriting the first
     // result. A processId of 0 means nothing became ready.
